@@ -38,7 +38,7 @@ namespace SplService
 
     public abstract class AbstractSplService : ISplService
     {
-        public static String processDirName = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        public static String processDirName = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         protected static String localSourceDirName = processDirName + @"\wam";
         protected String localSourceFileName;
         protected String localTempFileName;
