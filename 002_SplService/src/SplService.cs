@@ -200,7 +200,8 @@ namespace SplService
 
         public void StartUpdate()
         {
-            Process.Start(processDirName + @"\升级生产线.exe");
+            // Path.Combine: Mono takes the updater's own program folder from the path it is started by.
+            Process.Start(Path.Combine(processDirName, "升级生产线.exe"));
         }
 
         protected  bool DownloadPackage(WebRequest webRequest, string downloadVersionName ,ProgressBar progressBar1, Label label2)
