@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Windows.Forms;
 using SplService;
@@ -43,6 +44,24 @@ namespace Tests
                 Assert.Equal("解压更新包失败，请重新进行更新操作", result.Message);
                 Assert.True(Directory.Exists(Path.Combine(StandIns.Dropins, "sytazo.wam_1.0.0")));
                 Assert.Equal("1.0.1", StandIns.ReadConfig().LocalVersionName);
+
+                // 7zG.exe on PATH fails on a damaged package; the package is larger than the 0 MB set.
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", StandIns.Stubs + ":" + path);
+                ConfigProperties.SplPackageSize = 0;
+                try
+                {
+                    Assert.True(isp.DownloadPackage(new ProgressBar(), new Label(), "1.0.2"));
+                    File.WriteAllText(Path.Combine(StandIns.Dir, "wam", "sytazo.wam-1.0.2.zip"), "damaged");
+
+                    Assert.False(isp.SetupSplPackage("1.0.2").IsSuccess);
+                    Assert.True(Directory.Exists(Path.Combine(StandIns.Dropins, "sytazo.wam_1.0.0")));
+                    Assert.Equal("1.0.1", StandIns.ReadConfig().LocalVersionName);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
             }
         }
     }

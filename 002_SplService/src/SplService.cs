@@ -28,6 +28,10 @@ namespace SplService
                     Arguments = "x \"" + source + "\" -o\"" + destination + "\""
                 });
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception("解压失败，退出码：" + process.ExitCode);
+                }
             }
             catch(Exception e)
             {
@@ -246,7 +250,7 @@ namespace SplService
                     fs.Write(buffer, 0, readCount);
                     osize += readCount;
                     label2.Text = "已下载:" + (osize / 1024).ToString() + "KB    版本号:" + downloadVersionName;
-                    progressBar1.Value = osize;
+                    progressBar1.Value = Math.Min(osize, fileSize);
                     Application.DoEvents();
                 }
                 //关闭流  
