@@ -63,7 +63,7 @@ namespace SplService
 
         private int SortByNameAscending(SplVersion v1, SplVersion v2)
         {
-            return v2.Version.CompareTo(v1.Version);
+            return new Version(v2.Version).CompareTo(new Version(v1.Version));
         }
     }
 }

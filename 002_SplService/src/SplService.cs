@@ -331,7 +331,7 @@ namespace SplService
             List<SplVersion> splVersions = GetRemotVersionList();
             foreach (SplVersion v in splVersions)
             {
-                if (v.Version.CompareTo(GetLocalVersionName()) > 0)
+                if (new Version(v.Version).CompareTo(new Version(GetLocalVersionName())) > 0)
                 {
                     sb.Append(("版本：" + v.Version + ":\r\n"));
                     sb.Append(v.Message);
