@@ -4,8 +4,8 @@
 # server's files on loopback, runs Client.exe under Mono and stops the server afterwards.
 set -e
 cd "$(dirname "$0")"
-dotnet build 001_Client -v q -nologo
-out="$PWD/001_Client/bin/Debug/net48"
+dotnet build Client -v q -nologo
+out="$PWD/Client/bin/Debug/net48"
 [ -d "$out/zsoft-wam-devs" ] || cp -r stubs/zsoft-wam-devs "$out/"
 python3 -m http.server --directory stubs/server --bind 127.0.0.1 8765 >/dev/null 2>&1 &
 server=$!
