@@ -57,12 +57,10 @@ namespace Client
                 Application.Exit();
                 return;
             }
-            SplVersion __rlv = isp.GetRemotLastVersion();
-
             Thread.Sleep(3000);
             // Any difference from the local version name, not only a higher one, counts as a new
             // version.
-            if (!lv.Equals(__rlv.Version))
+            if (!lv.Equals(rlv.Version))
             {
                 MessageBox.Show("发现新版本, 可关闭生产线，启动升级程序升级。版本更新详情：\r\n"+isp.GetAllVersionMessageStartWithLacalVersion(),"温馨提示");
             }
@@ -76,7 +74,7 @@ namespace Client
             Process[] ps = Process.GetProcesses();
             for (int i = 0; i < ps.Length; i++)
             {
-                if ("eclipse".Equals(ps[i].ProcessName.ToString().ToLower()))
+                if ("eclipse".Equals(ps[i].ProcessName.ToLower()))
                 {
                     ps[i].CloseMainWindow();
                 }
