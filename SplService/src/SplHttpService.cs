@@ -45,23 +45,23 @@ namespace SplService
             return GetV5SplVersions();
         }
 
-        public override bool DownloadPackage(ProgressBar progressBar1, Label label2, string downloadVersionName)
+        public override bool DownloadPackage(ProgressBar progressBar, Label label, string downloadVersionName)
         {
             string fileName = GetVersionFileName(downloadVersionName);
             this.localSourceFileName = localSourceDirName + @"\" + fileName;
             WebRequest webRequest = WebRequest.Create(v5HttpAddress + fileName);
-            return DownloadPackage(webRequest, downloadVersionName, progressBar1, label2);
+            return DownloadPackage(webRequest, downloadVersionName, progressBar, label);
         }
 
         private  List<SplVersion> GetV5SplVersions()
         {
             List<SplVersion> versions = JsonConvert.DeserializeObject<List<SplVersion>>(Utils.DownloadJsonString(v5HttpAddress + "version.json"));
  
-            versions.Sort(this.SortByNameAscending);
+            versions.Sort(this.SortByVersionDescending);
             return versions;
         }
 
-        private int SortByNameAscending(SplVersion v1, SplVersion v2)
+        private int SortByVersionDescending(SplVersion v1, SplVersion v2)
         {
             return new Version(v2.Version).CompareTo(new Version(v1.Version));
         }

@@ -53,7 +53,7 @@ namespace SplService
 
         public abstract SplVersion GetRemotLastVersion();
         public abstract List<SplVersion> GetRemotVersionList();
-        public abstract bool DownloadPackage(ProgressBar progressBar1, Label label2, string downloadVerssion);
+        public abstract bool DownloadPackage(ProgressBar progressBar, Label label, string downloadVerssion);
 
         public AbstractSplService()
         {
@@ -145,9 +145,9 @@ namespace SplService
             }
         }
 
-        private void DeleteEclipseSytazoFiles(DirectoryInfo dropinsDirInfo)
+        private void DeleteEclipseSytazoFiles(DirectoryInfo dirInfo)
         {
-            foreach (DirectoryInfo s in dropinsDirInfo.GetDirectories())
+            foreach (DirectoryInfo s in dirInfo.GetDirectories())
             {
                 if (s.Name.Contains("sytazo"))
                 {
@@ -208,7 +208,7 @@ namespace SplService
             Process.Start(Path.Combine(processDirName, "升级生产线.exe"));
         }
 
-        protected  bool DownloadPackage(WebRequest webRequest, string downloadVersionName ,ProgressBar progressBar1, Label label2)
+        protected  bool DownloadPackage(WebRequest webRequest, string downloadVersionName ,ProgressBar progressBar, Label label)
         {
             Stream stream = null;
             FileStream fs = null;
@@ -238,10 +238,10 @@ namespace SplService
                 //循环读取文件(然后就是写入到本地磁盘了)  
                 int osize = 0;
                 int fileSize = ConfigProperties.SplPackageSize * 1024 * 1024;
-                progressBar1.Maximum = fileSize;
-                progressBar1.Minimum = 0;
-                progressBar1.Visible = true;
-                label2.Visible = true;
+                progressBar.Maximum = fileSize;
+                progressBar.Minimum = 0;
+                progressBar.Visible = true;
+                label.Visible = true;
                 while (readCount > 0 && startDownload)
                 {
                     //每次读字节，返回读到的字节个数  
@@ -249,8 +249,8 @@ namespace SplService
                     //然后写磁盘  
                     fs.Write(buffer, 0, readCount);
                     osize += readCount;
-                    label2.Text = "已下载:" + (osize / 1024).ToString() + "KB    版本号:" + downloadVersionName;
-                    progressBar1.Value = Math.Min(osize, fileSize);
+                    label.Text = "已下载:" + (osize / 1024).ToString() + "KB    版本号:" + downloadVersionName;
+                    progressBar.Value = Math.Min(osize, fileSize);
                     Application.DoEvents();
                 }
                 //关闭流  
