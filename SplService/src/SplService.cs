@@ -17,14 +17,12 @@ namespace SplService
             {
                 Directory.CreateDirectory(destination);
             }
-            string exePath = "7zG.exe";
-
             try
             {
                 Process process = Process.Start(new ProcessStartInfo()
                 {
                     WindowStyle = ProcessWindowStyle.Normal,
-                    FileName = exePath,
+                    FileName = "7zG.exe",
                     Arguments = "x \"" + source + "\" -o\"" + destination + "\""
                 });
                 process.WaitForExit();
@@ -186,7 +184,7 @@ namespace SplService
                 proc.StartInfo.WorkingDirectory = devtoolsDirName;
                 proc.StartInfo.FileName = batFileName;
 
-                proc.StartInfo.Arguments = string.Format("{0}", "10");//this is argument
+                proc.StartInfo.Arguments = "10";
 
                 proc.Start();
                 proc.WaitForExit();
@@ -324,7 +322,7 @@ namespace SplService
             SplVersion splVersion = GetRemotLastVersion();
             if (GetLocalVersionName().Equals(splVersion.Version))
             {
-                sb.Append(("版本：" + splVersion.Version + ":\r\n"));
+                sb.Append("版本：" + splVersion.Version + ":\r\n");
                 sb.Append(splVersion.Message);
                 return sb.ToString();
             }
@@ -333,7 +331,7 @@ namespace SplService
             {
                 if (new Version(v.Version).CompareTo(new Version(GetLocalVersionName())) > 0)
                 {
-                    sb.Append(("版本：" + v.Version + ":\r\n"));
+                    sb.Append("版本：" + v.Version + ":\r\n");
                     sb.Append(v.Message);
                     sb.Append("\r\n");
                     sb.Append("\r\n");
